@@ -1,0 +1,11 @@
+namespace WASenderPro.Core;
+
+/// <summary>Lifecycle of the WhatsApp Web session.</summary>
+public enum ConnState
+{
+    Disconnected,
+    Launching,
+    Scanning,
+    Connected,
+    LoggedIn,
+}

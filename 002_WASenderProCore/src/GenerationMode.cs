@@ -1,0 +1,7 @@
+namespace WASenderPro.Core;
+
+public enum GenerationMode
+{
+    Random,
+    Sequential,
+}
