@@ -5,7 +5,7 @@ public enum ConnState
 {
     Disconnected,
     Launching,
-    Scanning,
+    QrPending,
     Connected,
     LoggedIn,
 }
