@@ -10,6 +10,9 @@ public sealed class AppConfig
     public string DefaultCountryCode { get; set; } = "";
     public string Language           { get; set; } = "en";
 
+    /// <summary>Remote-debugging port of the user's Chrome, which the engine attaches to.</summary>
+    public int CdpPort { get; set; } = 9222;
+
     // Límites de cuenta TRIAL
     public int TrialMaxNumbers { get; set; } = 20;
     public int TrialMaxSends   { get; set; } = 5;
