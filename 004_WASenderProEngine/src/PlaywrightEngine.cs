@@ -656,11 +656,12 @@ public sealed class PlaywrightEngine : IWhatsAppEngine, IDisposable
             if (files.Length == 0)
                 throw new TimeoutException(SR.Get("Err_NoFileInput"));
 
-            await cdp.SendAsync("DOM.setFileInputFiles", new Dictionary<string, object?>
-            {
-                ["files"]   = new[] { path },
-                ["nodeIds"] = files
-            });
+            foreach (long nodeId in files)
+                await cdp.SendAsync("DOM.setFileInputFiles", new Dictionary<string, object?>
+                {
+                    ["files"]  = new[] { path },
+                    ["nodeId"] = nodeId
+                });
         }
         finally
         {
