@@ -12,11 +12,7 @@ public class EngineTests : IClassFixture<StandInFixture>
     private readonly List<string> _log = new();
     private static readonly SendOpts Fast = new(DelaySeconds: 1, MaxRetries: 1, RetryBackoffSeconds: 1);
 
-    public EngineTests(StandInFixture standIn)
-    {
-        _standIn = standIn;
-        File.Delete(AppPaths.LicenseFile);
-    }
+    public EngineTests(StandInFixture standIn) => _standIn = standIn;
 
     private PlaywrightEngine NewEngine(AppConfig? config = null) =>
         new(new LicenseManager(), config ?? new AppConfig()) { CdpPort = _standIn.CdpPort };

@@ -6,7 +6,10 @@ namespace WASenderPro.Tests;
 
 public class LicenseTests
 {
-    public LicenseTests() => File.Delete(AppPaths.LicenseFile);
+    public LicenseTests()
+    {
+        if (File.Exists(AppPaths.LicenseFile)) File.Delete(AppPaths.LicenseFile);
+    }
 
     [Fact]
     public void Activate_RefusesBlankAndBadKeys_AndSavesNothing()
