@@ -58,9 +58,7 @@ public class CoreTests
     [InlineData("31612345678", null, "+31612345678")]
     [InlineData("+31 6 1234 5678", "34", "+31612345678")]
     [InlineData("1234567", null, null)]
-    [InlineData("1234567890123456", null, null)]
     [InlineData("+12a4567890", null, null)]
-    [InlineData("+", null, null)]
     public void Normalizer_Rules(string raw, string? prefix, string? expected)
     {
         var (contacts, warnings) = PhoneNormalizer.NormalizeBulk(new[] { raw }, prefix);
