@@ -14,6 +14,12 @@ public partial class App : Application
     public static HistoryStore History { get; } = new();
     public static IWhatsAppEngine Engine { get; } =
         new PlaywrightEngine(new LicenseManager(new LicenseServerStandIn()), Config) { CdpPort = Config.CdpPort };
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        new MainWindow().Show();
+    }
 }
 
 /// <summary>What the views share while the program runs.</summary>
