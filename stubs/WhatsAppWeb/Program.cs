@@ -29,6 +29,9 @@ builder.Logging.ClearProviders();
 builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.UseHttps(SelfSignedCertificate())));
 var app = builder.Build();
 
+// A chat's title: the contact's name, else its number.
+string Title(string digits) => HtmlEncode(onWhatsApp[digits] ?? "+" + digits);
+
 bool LoggedIn(HttpRequest req)
 {
     lock (sessions) return req.Cookies.TryGetValue("wa_session", out var s) && sessions.Contains(s);
@@ -46,15 +49,15 @@ IResult Page(HttpRequest req, string? phone)
         body = """<div data-ref="stand-in"><canvas aria-label="Scan me!" width="264" height="264"></canvas></div>""";
     else
     {
-        var chats = string.Concat(onWhatsApp.Select(c => $"<div>{HtmlEncode(c.Value ?? "+" + c.Key)}</div>"));
+        var chats = string.Concat(onWhatsApp.Keys.Select(d => $"<div>{Title(d)}</div>"));
         var main = "";
         if (phone is not null)
         {
             var digits = Digits(phone);
-            main = onWhatsApp.TryGetValue(digits, out var name)
+            main = onWhatsApp.ContainsKey(digits)
                 ? $"""
                   <div id="chat" data-phone="+{digits}">
-                    <header><span title="{HtmlEncode(name ?? "+" + digits)}">{HtmlEncode(name ?? "+" + digits)}</span></header>
+                    <header><span title="{Title(digits)}">{Title(digits)}</span></header>
                     <footer><div title="Attach">Attach</div><div contenteditable="true" data-tab="10"></div><span data-icon="send">Send</span></footer>
                   </div>
                   """
@@ -133,7 +136,10 @@ partial class Program
             box.addEventListener('input', () => {
                 const member = box.innerText.trim();
                 box.textContent = '';
-                if (member) $('#group ul').insertAdjacentHTML('beforeend', '<li></li>'), $('#group ul').lastChild.textContent = member;
+                if (!member) return;
+                const li = document.createElement('li');
+                li.textContent = member;
+                $('#group ul').append(li);
             });
         });
         on('div[title="Create group"]', () => {
