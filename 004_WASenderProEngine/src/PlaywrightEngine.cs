@@ -453,14 +453,17 @@ public sealed class PlaywrightEngine : IWhatsAppEngine, IDisposable
             await JsFocusAsync(Selectors.GroupNameBox);
             await InsertTextViaCdpAsync(name);
 
-            // Add members one at a time.
+            // Add members one at a time: search each number and select the contact it finds.
+            int added = 0;
             foreach (var member in members)
             {
-                if (!await WaitDomAsync(Selectors.MessageBox, 5_000, default))
+                if (!await WaitDomAsync(Selectors.MemberSearchBox, 5_000, default))
                     break;   // panel may not accept further members — bail gracefully.
-                await JsFocusAsync(Selectors.MessageBox);
+                await JsFocusAsync(Selectors.MemberSearchBox);
                 await InsertTextViaCdpAsync(member);
                 await Task.Delay(500);
+                if (await WaitDomAsync(Selectors.MemberResult, 5_000, default) && await JsClickAsync(Selectors.MemberResult))
+                    added++;
             }
 
             if (!await WaitDomAsync(new[] { "div[title='Create group']", "text=Create group" }, 6_000, default))
@@ -469,8 +472,8 @@ public sealed class PlaywrightEngine : IWhatsAppEngine, IDisposable
             await JsClickAsync("div[title='Create group']");
 
             await Task.Delay(3000);
-            log(SR.Get("Log_GroupCreated", name, members.Count));
-            return new GroupResult(true, name, members.Count, 0, null);
+            log(SR.Get("Log_GroupCreated", name, added));
+            return new GroupResult(true, name, added, members.Count - added, null);
         }
         catch (Exception ex)
         {

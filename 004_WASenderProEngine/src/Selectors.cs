@@ -44,6 +44,11 @@ namespace WASenderPro.Engine
         public static readonly string[] CaptionBox   = { "div[contenteditable='true'][data-tab='9']", "div[aria-placeholder='Add a caption…']", "footer div[contenteditable='true']" };
 
         public static readonly string[] GroupNameBox = { "div[contenteditable='true'][data-tab='3']", "div[aria-placeholder='Enter group name']" };
+        /// <summary>
+        /// The New group member search, and the first contact it lists for the number typed.
+        /// </summary>
+        public static readonly string[] MemberSearchBox = { "input[placeholder='Search name or number']", "div[aria-placeholder='Search name or number']" };
+        public static readonly string[] MemberResult    = { "div[role='listitem']", "div[data-testid='cell-frame-container']" };
         public static readonly string[] NewChatButton = { "div[title='New chat']", "[data-testid='new-chat']", "button[aria-label='New chat']" };
     }
 }

@@ -70,6 +70,14 @@ IResult Page(HttpRequest req, string? phone)
 
 app.MapGet("/", (HttpRequest req) => Page(req, null));
 app.MapGet("/send", (HttpRequest req, string? phone) => Page(req, phone ?? ""));
+// The New group member search: whoever is on WhatsApp and whose number holds the digits typed.
+app.MapGet("/contacts", (HttpRequest req, string? q) =>
+{
+    var typed = Digits(q ?? "");
+    if (!LoggedIn(req) || typed.Length == 0) return Results.Content("", "text/html");
+    return Results.Content(string.Concat(onWhatsApp.Keys.Where(d => d.Contains(typed)).Select(d =>
+        $"""<div role="listitem" data-phone="+{d}"><span title="{Title(d)}">{Title(d)}</span></div>""")), "text/html");
+});
 app.MapPost("/scan", (HttpResponse res) =>
 {
     var session = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
@@ -110,7 +118,7 @@ static X509Certificate2 SelfSignedCertificate()
 partial class Program
 {
     // The page's behaviour: the scan, the chat's attach and send, the dialog's button and the
-    // New chat → New group → name → members → Create group walk.
+    // New chat → New group → name → member search → Create group walk.
     const string Script = """
         const $ = s => document.querySelector(s);
         const on = (sel, f) => document.addEventListener('click', e => { if (e.target.closest(sel)) f(e); });
@@ -131,16 +139,17 @@ partial class Program
         on('div[title="New chat"]', () => { $('#main').innerHTML = '<div title="New group">New group</div>'; });
         on('div[title="New group"]', () => {
             $('#main').innerHTML = '<div id="group"><div contenteditable="true" data-tab="3"></div><ul></ul>' +
-                '<footer><div contenteditable="true" data-tab="10"></div></footer><div title="Create group">Create group</div></div>';
-            const box = $('#group footer div');
-            box.addEventListener('input', () => {
-                const member = box.innerText.trim();
-                box.textContent = '';
-                if (!member) return;
-                const li = document.createElement('li');
-                li.textContent = member;
-                $('#group ul').append(li);
-            });
+                '<input placeholder="Search name or number"><div id="results"></div><div title="Create group">Create group</div></div>';
+            const search = $('#group input');
+            search.addEventListener('input', () => fetch('/contacts?q=' + encodeURIComponent(search.value))
+                .then(r => r.text()).then(html => { $('#results').innerHTML = html; }));
+        });
+        on('#results div[role=listitem]', e => {
+            const li = document.createElement('li');
+            li.textContent = e.target.closest('div[role=listitem]').dataset.phone;
+            $('#group ul').append(li);
+            $('#group input').value = '';
+            $('#results').innerHTML = '';
         });
         on('div[title="Create group"]', () => {
             const members = [...document.querySelectorAll('#group li')].map(li => li.textContent);
