@@ -80,7 +80,8 @@ public sealed class PlaywrightEngine : IWhatsAppEngine, IDisposable
         while (DateTime.UtcNow < deadline)
         {
             await Task.Delay(TimeSpan.FromSeconds(3));
-            if (await IsLoggedInAsync()) break;
+            // With no WhatsApp tab attached yet, look for one again: it may have been opened since.
+            if (_page is null ? await EnsureSessionAsync(log) : await IsLoggedInAsync()) break;
         }
 
         // Re-checked after the loop because the deadline can expire right after a failed poll.

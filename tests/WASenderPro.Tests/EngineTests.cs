@@ -39,6 +39,13 @@ public class EngineTests : IClassFixture<StandInFixture>
         Assert.Equal(ConnState.LoggedIn, await again.ConnectAsync(opts, _log.Add));
         Assert.Equal(new[] { ConnState.Launching, ConnState.LoggedIn }, states);
 
+        // No WhatsApp tab when Connect starts; the user opens it during the QR wait.
+        await _standIn.LogOutAsync();
+        await _standIn.Page.GotoAsync("about:blank");
+        using var noTab = NewEngine();
+        var openTab = new ConnectOpts("", OnStateChange: s => { if (s == ConnState.QrPending) _ = _standIn.LogInAsync(); });
+        Assert.Equal(ConnState.LoggedIn, await noTab.ConnectAsync(openTab, _log.Add));
+
         using var noPort = new PlaywrightEngine(new LicenseManager(), new AppConfig());
         await Assert.ThrowsAsync<InvalidOperationException>(() => noPort.ConnectAsync(new ConnectOpts(""), _log.Add));
     }
