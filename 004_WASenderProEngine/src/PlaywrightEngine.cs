@@ -108,8 +108,9 @@ public sealed class PlaywrightEngine : IWhatsAppEngine, IDisposable
         var deadline = DateTime.UtcNow.AddSeconds(45);
         while (true)
         {
-            // Every pass reconnects over CDP and replaces the previous references. Only the first
-            // context's pages are searched.
+            // Every pass closes the previous CDP connection, reconnects and replaces the references.
+            // Only the first context's pages are searched.
+            if (_browser is not null) await _browser.CloseAsync();
             _browser  = await _playwright.Chromium.ConnectOverCDPAsync($"http://127.0.0.1:{port}");
             _context  = _browser.Contexts.FirstOrDefault();
             _page     = null;
