@@ -88,6 +88,7 @@ public sealed class PlaywrightEngine : IWhatsAppEngine, IDisposable
         if (!await IsLoggedInAsync())
             throw new TimeoutException(SR.Get("Err_LoginTimeout"));
 
+        StateChanged?.Invoke(ConnState.LoggedIn);
         SetState(ConnState.LoggedIn, opts, log);
         log(SR.Get("Log_LoggedIn"));
         return ConnState.LoggedIn;
@@ -141,7 +142,8 @@ public sealed class PlaywrightEngine : IWhatsAppEngine, IDisposable
         {
             if (await IsLoggedInAsync())
             {
-                // StateChanged is raised only here; SetState notifies opts.OnStateChange instead.
+                // StateChanged is raised here and on a login in ConnectAsync's QR wait; SetState
+                // notifies opts.OnStateChange instead.
                 StateChanged?.Invoke(ConnState.LoggedIn);
                 return true;
             }
