@@ -146,7 +146,7 @@ public static class DataIO
                 ws.Cell(r, 6).Value = o.Error ?? "";
                 r++;
             }
-            wb.SaveAs(outputPath);
+            using (wb) wb.SaveAs(outputPath);
             // The count is outcomes written in this call, not the total rows in the sheet.
             return new ExportResult(true, outputPath, result.Outcomes.Count, null);
         }
