@@ -306,7 +306,7 @@ public sealed class PlaywrightEngine : IWhatsAppEngine, IDisposable
                         throw new TimeoutException(SR.Get("Err_ComposerMissing"));
 
                     await JsFocusAsync(Selectors.MessageBox);
-                    await InsertTextViaCdpAsync(message.Body!);
+                    await InsertTextViaCdpAsync(message.Body);
                     await Task.Delay(800, ct);
                 }
 
@@ -657,13 +657,13 @@ public sealed class PlaywrightEngine : IWhatsAppEngine, IDisposable
                 ["selector"] = "input[type='file']"
             });
             var nodeIds = queryResult!.Value.GetProperty("nodeIds");
-            long[] files = nodeIds.EnumerateArray().Select(n => n.GetInt64()).ToArray();
+            long[] inputNodeIds = nodeIds.EnumerateArray().Select(n => n.GetInt64()).ToArray();
             // Thrown as a timeout so it takes the same retry path as the other missing-element
             // waits.
-            if (files.Length == 0)
+            if (inputNodeIds.Length == 0)
                 throw new TimeoutException(SR.Get("Err_NoFileInput"));
 
-            foreach (long nodeId in files)
+            foreach (long nodeId in inputNodeIds)
                 await cdp.SendAsync("DOM.setFileInputFiles", new Dictionary<string, object?>
                 {
                     ["files"]  = new[] { path },
